@@ -95,7 +95,7 @@ namespace OfficeEmbeddingTools
                             binaryFilename = binaryFilename.Substring(0, binaryFilename.IndexOf("."));
                             if (binaryFilename == id)
                             {
-                                Uri b = new Uri(relationship.SourceUri.ToString() + relationship.TargetUri.ToString(), UriKind.Relative);
+                                Uri b = PackUriHelper.ResolvePartUri(relationship.SourceUri, relationship.TargetUri);
                                 package.DeletePart(b);
                                 package.DeleteRelationship(relationship.Id);
                                 // Only the first relationship whose file name matches is deleted
@@ -107,8 +107,10 @@ namespace OfficeEmbeddingTools
                 }
                 // The stream is truncated first because the pruned index can be shorter than the
                 // old one. Without truncation, trailing bytes of the old XML would remain after
-                // the new content.
+                // the new content. Truncation can leave the position at the old end, so the
+                // stream is set back to its start before saving.
                 stream.SetLength(0);
+                stream.Seek(0, SeekOrigin.Begin);
                 doc.Save(stream);
             }
             package.Flush();
@@ -219,11 +221,11 @@ namespace OfficeEmbeddingTools
             {                
                 if (part.Uri.ToString().StartsWith(embeddingsFolderPath))
                 {
-                    part.Uri.ToString().Remove(0, embeddingsFolderPath.Length);
+                    System.Diagnostics.Trace.WriteLine(part.Uri.ToString().Remove(0, embeddingsFolderPath.Length));
                 }
                 else if (part.Uri.ToString().StartsWith(vtfxFolderPath))
                 {
-                    part.Uri.ToString().Remove(0, vtfxFolderPath.Length);
+                    System.Diagnostics.Trace.WriteLine(part.Uri.ToString().Remove(0, vtfxFolderPath.Length));
                 }
             }
             package.Close();
