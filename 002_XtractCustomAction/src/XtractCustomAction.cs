@@ -53,9 +53,17 @@ namespace XtractCustomAction
 
                 foreach (String addinFile in addinFiles)
                 {
-                    // Ensure that the file is NOT read only
-                    System.IO.File.SetAttributes(addinFile, System.IO.FileAttributes.Normal);
-                    System.IO.File.Delete(addinFile);
+                    // Each file has its own try, so a file that can't be deleted does not stop the
+                    // others.
+                    try
+                    {
+                        // Ensure that the file is NOT read only
+                        System.IO.File.SetAttributes(addinFile, System.IO.FileAttributes.Normal);
+                        System.IO.File.Delete(addinFile);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
             catch (Exception)
@@ -86,8 +94,8 @@ namespace XtractCustomAction
             {
                 using (EventLogTraceListener logListener = new EventLogTraceListener("XtractSetup"))
                 {
-                    // The listener is added to the global Trace listeners and never removed. After
-                    // this using block disposes it, it stays in that collection.
+                    // The listener is added to the global Trace listeners and removed again before
+                    // this using block disposes it.
                     Trace.Listeners.Add(logListener);
 
                     //Setup IxrivexReportAddins
@@ -111,7 +119,7 @@ namespace XtractCustomAction
                             };
                             int returnCode = runSetupfile(redistProcess, startInfo, logListener);
 
-                            if (returnCode != 0)
+                            if (returnCode != 0 && returnCode != 3010 && returnCode != 1641)
                             {
                                 logListener.Fail("Installation of: " + ixrivexPlugInExePath + " failed, return code: " + returnCode);
                                 errorMsg = "Installation of: " + ixrivexPlugInExePath + " failed, return code: " + returnCode;
@@ -127,6 +135,7 @@ namespace XtractCustomAction
                         logListener.Fail("Unable to install/verify IxrivexReportAddins since this file does not exist: " + ixrivexPlugInExePath);
                         errorMsg = "Unable to install/verify IxrivexReportAddins since this file does not exist: " + ixrivexPlugInExePath;
                     }
+                    Trace.Listeners.Remove(logListener);
                 }
             }
             else
@@ -156,8 +165,8 @@ namespace XtractCustomAction
                 {
                     case 0:
                     // 3010 and 1641 are the Windows Installer codes for success with a reboot
-                    // required or started. They skip the extra log line here, but they are still
-                    // returned, and the caller treats any nonzero code as a failure.
+                    // required or started. They skip the extra log line here, and the caller
+                    // treats them as success too.
                     case 3010:
                     case 1641:
                         break;
