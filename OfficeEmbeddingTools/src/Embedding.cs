@@ -51,7 +51,6 @@ namespace OfficeEmbeddingTools
                 // This sets a private runtime field by its name. If no field has that name,
                 // GetField returns null and SetValue throws NullReferenceException.
                 currentDomain.GetType().GetField("_SecurityIdentity", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(currentDomain, securityEvidence);
-                System.Security.Policy.Evidence evidence = Thread.GetDomain().Evidence;
             }
         }
 
@@ -95,8 +94,8 @@ namespace OfficeEmbeddingTools
                             binaryFilename = binaryFilename.Substring(0, binaryFilename.IndexOf("."));
                             if (binaryFilename == id)
                             {
-                                Uri b = PackUriHelper.ResolvePartUri(relationship.SourceUri, relationship.TargetUri);
-                                package.DeletePart(b);
+                                Uri targetPartUri = PackUriHelper.ResolvePartUri(relationship.SourceUri, relationship.TargetUri);
+                                package.DeletePart(targetPartUri);
                                 package.DeleteRelationship(relationship.Id);
                                 // Only the first relationship whose file name matches is deleted
                                 // for each id.
@@ -217,7 +216,7 @@ namespace OfficeEmbeddingTools
                 embeddingsFolderPath = "/ppt/embeddings/";
                 vtfxFolderPath = "/ppt/vtfxFiles/";
             }
-            foreach (ZipPackagePart part in package.GetParts())
+            foreach (PackagePart part in package.GetParts())
             {                
                 if (part.Uri.ToString().StartsWith(embeddingsFolderPath))
                 {
