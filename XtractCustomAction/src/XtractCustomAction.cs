@@ -32,10 +32,10 @@ namespace XtractCustomAction
             }
 
             //64-bit OS
-            String sysWow64WebDavX86Path = "C:\\Program Files (x86)\\Common Files";
+            String commonFilesPathX86 = "C:\\Program Files (x86)\\Common Files";
             try
             {
-                DeleteFilesIfExist(System.IO.Directory.GetFiles(sysWow64WebDavX86Path, "ReportBuilder.ppam", System.IO.SearchOption.AllDirectories));
+                DeleteFilesIfExist(System.IO.Directory.GetFiles(commonFilesPathX86, "ReportBuilder.ppam", System.IO.SearchOption.AllDirectories));
             }
             catch (Exception)
             {
@@ -172,7 +172,7 @@ namespace XtractCustomAction
                         break;
                     default:
                         // The code is written in hex, so -1 shows as FFFFFFFF.
-                        myTraceListener.WriteLine("Command " + startInfo.FileName + "\nReturned code: 0x" + "" + String.Format("{0:X}", returnCode), System.Reflection.MethodBase.GetCurrentMethod().Name);
+                        myTraceListener.WriteLine("Command " + startInfo.FileName + "\nReturned code: 0x" + String.Format("{0:X}", returnCode), System.Reflection.MethodBase.GetCurrentMethod().Name);
                         break;
                 }
                 return returnCode;
